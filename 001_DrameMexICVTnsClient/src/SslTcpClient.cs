@@ -28,9 +28,8 @@ namespace DrameMex.ICVTnsClient
         private string buildPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 		/// <summary>
-		/// The response lives in a field, so a failed call returns whatever an earlier call left
-		/// here, or an empty string on the first call. Concurrent calls on one instance would
-		/// overwrite each other's result.
+		/// The response lives in a field, cleared at the start of each call. Concurrent calls on
+		/// one instance would overwrite each other's result.
 		/// </summary>
 		private string response = string.Empty;
 
@@ -138,6 +137,7 @@ namespace DrameMex.ICVTnsClient
 		{
 			TcpClient client = null;
 			SslStream sslStream = null;
+			response = string.Empty;
 
 			try 
 			{
@@ -214,16 +214,16 @@ namespace DrameMex.ICVTnsClient
 			StringBuilder messageData = new StringBuilder();
 			int bytes = -1;
 
+			// Use one Decoder for the whole loop to convert from bytes to UTF8
+			// in case a character spans two buffers.
+			Decoder decoder = Encoding.UTF8.GetDecoder();
+
 			do
 			{
 				// Reading stops on end of stream, a read of 0 bytes, or once a full RESPONSE
 				// element with a matching checksum has arrived. A closing tag whose checksum does
 				// not match keeps the loop reading.
 				bytes = sslStream.Read(buffer, 0, buffer.Length);
-
-				// Use Decoder class to convert from bytes to UTF8
-				// in case a character spans two buffers.
-				Decoder decoder = Encoding.UTF8.GetDecoder();
 
 				char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
 
