@@ -158,7 +158,7 @@ namespace ICVTnsClient.Tests
 
         private static string LogOf(Action action)
         {
-            int start = File.Exists(LogPath) ? File.ReadAllBytes(LogPath).Length : 0;
+            int start = File.Exists(LogPath) ? (int)new FileInfo(LogPath).Length : 0;
             action();
             return Encoding.UTF8.GetString(File.ReadAllBytes(LogPath)[start..]);
         }
