@@ -267,10 +267,9 @@ namespace DrameMex.ICVTnsClient
 
 			foreach (char ch in inputstring)
 			{
-				// Convert.ToByte throws OverflowException for any char above 255, so requests
-				// containing such characters fail here. The result is always one byte, an XOR of
-				// all chars, e.g. "AB" gives 0x41 ^ 0x42 = 03.
-				checkSum ^= Convert.ToByte(ch);
+				// Only the low byte of a char above 255 counts. The result is always one byte, an
+				// XOR of all chars, e.g. "AB" gives 0x41 ^ 0x42 = 03.
+				checkSum ^= (byte)ch;
 			}
                 
 			return checkSum.ToString("X2");

@@ -112,13 +112,13 @@ namespace TnsServer
             return response + Checksum(response);
         }
 
-        // The XOR of all chars, as two upper-case hex digits.
+        // The XOR of all chars' low bytes, as two upper-case hex digits.
         private static string Checksum(string text)
         {
             int checkSum = 0;
             foreach (char ch in text)
             {
-                checkSum ^= ch;
+                checkSum ^= (byte)ch;
             }
             return checkSum.ToString("X2");
         }

@@ -44,8 +44,9 @@ namespace ICVTnsClient.Tests
         public void EncryptThenDecryptGivesBackTheFile()
         {
             StartServer();
-            // The é falls across the client's 2048-byte read of the decrypt reply "<RESPONSE>...".
-            string text = new string('a', 2037) + "é second\nthird line\n";
+            // The é falls across the client's 2048-byte read of the decrypt reply "<RESPONSE>...";
+            // the € is above code point 255.
+            string text = new string('a', 2037) + "é second\nthird line €\n";
             string file = TempFile(text);
 
             string log = LogOf(() => Assert.Equal(0, RunApp(true, "/encrypt", file).exitCode));
