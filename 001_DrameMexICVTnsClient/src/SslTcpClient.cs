@@ -257,7 +257,9 @@ namespace DrameMex.ICVTnsClient
 			}
 			else
 			{
-				return "Invalid response returned from server";
+				// Empty, as on any other failure, so that the message is not taken for the answer.
+				LogWriter.LogMessage(buildPath, "Invalid response returned from server");
+				return string.Empty;
 			}
 		}
 

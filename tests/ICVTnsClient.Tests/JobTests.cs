@@ -3,9 +3,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DrameMex.ICVTnsClient;
 using Xunit;
@@ -33,6 +36,9 @@ namespace ICVTnsClient.Tests
             probe.Stop();
             SetSetting("Port", port.ToString());
             SetSetting("LogMaxDays", "30");
+            // The test host trusts the stand-in's certificate as the program does, by SSL_CERT_FILE,
+            // set before the process's first TLS use reads it.
+            setenv("SSL_CERT_FILE", Pem, 1);
         }
 
         public void Dispose()
@@ -88,15 +94,31 @@ namespace ICVTnsClient.Tests
 
             // Text that is not the server's ciphertext gets an empty answer.
             AssertFails(true, "/decrypt", file);
+
+            // A server that closes the connection without an answer.
+            StopServer();
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task drop = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var sslStream = new SslStream(client.GetStream()))
+                {
+                    sslStream.AuthenticateAsServer(X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(Dir, "TnsServer.pfx"), null));
+                    sslStream.Read(new byte[2048]);
+                    sslStream.ShutdownAsync().Wait();
+                }
+            });
+            AssertFails(true, "/encrypt", file);
+            drop.Wait();
+            listener.Stop();
             Assert.Equal("keep me\n", File.ReadAllText(file));
         }
 
         [Fact]
         public void LibraryEncryptAndDecryptForOtherCallers()
         {
-            // The test host trusts the stand-in's certificate as the program does, by SSL_CERT_FILE.
             StartServer();
-            setenv("SSL_CERT_FILE", Pem, 1);
             ISslTcpClient client = new SslTcpClient();
 
             string encrypted = client.Encrypt("line one\nçà");
