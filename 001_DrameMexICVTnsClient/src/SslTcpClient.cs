@@ -191,8 +191,6 @@ namespace DrameMex.ICVTnsClient
 				response = result;
 				result = null;
 
-				// The client is closed only on success. On an exception in this block the
-				// connection is left for the finalizer to close.
 				client.Close();
 				LogWriter.LogMessage(buildPath, "Connection closed successfully.");
 				
@@ -200,6 +198,7 @@ namespace DrameMex.ICVTnsClient
 			catch (Exception e)
 			{
 				LogWriter.LogMessage(buildPath, "Exception: " + e.Message);
+				client.Close();
 			}
 		}
 
