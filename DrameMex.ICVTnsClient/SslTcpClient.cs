@@ -175,21 +175,19 @@ namespace DrameMex.ICVTnsClient
 			try 
 			{
 				// Encode the request into a byte array.
-				byte[] messsage = Encoding.UTF8.GetBytes(requestContent);
+				byte[] message = Encoding.UTF8.GetBytes(requestContent);
 
 				LogWriter.LogMessage(buildPath, "Sending request to server.");
 
 				// Send the request to the server. 
-				sslStream.Write(messsage);
+				sslStream.Write(message);
 				sslStream.Flush();
-				messsage = null;
+				message = null;
 
 				// Read message from the server.
 				LogWriter.LogMessage(buildPath, "Reading response from server.");
 
-				string result = ReadMessage(sslStream);
-				response = result;
-				result = null;
+				response = ReadMessage(sslStream);
 
 				client.Close();
 				LogWriter.LogMessage(buildPath, "Connection closed successfully.");
@@ -234,7 +232,7 @@ namespace DrameMex.ICVTnsClient
 
 				// At least two checksum characters must have arrived after the tag before it
 				// matches, since a partial suffix fails the comparison.
-				if (messageData.ToString().IndexOf("</RESPONSE>") != -1 && ValidateRequest(messageData.ToString()))
+				if (messageData.ToString().IndexOf("</RESPONSE>") != -1 && ValidateResponse(messageData.ToString()))
 				{
 					break;
 				}
@@ -276,7 +274,7 @@ namespace DrameMex.ICVTnsClient
 			return checkSum.ToString("X2");
 		}
 
-		private bool ValidateRequest(string inputstring)
+		private bool ValidateResponse(string inputstring)
 		{
 			int intIndex = inputstring.IndexOf("</RESPONSE>");
       
