@@ -65,7 +65,7 @@ namespace DrameMex.ICVTnsClient
 				System.IO.StreamWriter srLog = null;
 				// FileMode.Append creates the file if it is missing. This is the only place a
 				// day's log file comes into existence.
-				System.IO.FileStream stream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append); ;
+				System.IO.FileStream stream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append);
 				System.IO.FileInfo fLog = new System.IO.FileInfo(logFilePath);
 
 				srLog = new System.IO.StreamWriter(stream);
@@ -98,7 +98,7 @@ namespace DrameMex.ICVTnsClient
 
 				//Log File Created, write init message
 				System.IO.StreamWriter srLog = null;
-				System.IO.FileStream stream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append); ;
+				System.IO.FileStream stream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append);
 				System.IO.FileInfo fLog = new System.IO.FileInfo(logFilePath);
 
 				srLog = new System.IO.StreamWriter(stream);
@@ -146,9 +146,7 @@ namespace DrameMex.ICVTnsClient
                 // everything.
                 if (intDaysCount > 0)
                 {
-                    // The pattern must stay in step with LOGFILENAME, or purging will miss the
-                    // daily files.
-                    string[] arrFileNames = Directory.GetFiles(buildPath + LOGDIR, "ICVTnsClientLog*.log");
+                    string[] arrFileNames = Directory.GetFiles(buildPath + LOGDIR, LOGFILENAME + "*.log");
                     if (arrFileNames.Length > 0)
                     {
                         DateTime CreationTime = DateTime.MinValue;
